@@ -112,7 +112,7 @@ namespace Advent
         protected override void Initialize()
         {
             random = new Random();
-            renderTarget = new RenderTarget2D(graphics.GraphicsDevice, SCREENWIDTH, SCREENHEIGHT, false, SurfaceFormat.Color, DepthFormat.Depth16, 1, RenderTargetUsage.DiscardContents);
+            renderTarget = new RenderTarget2D(graphics.GraphicsDevice, SCREENWIDTH, SCREENHEIGHT, false, SurfaceFormat.Color, DepthFormat.Depth16, 0, RenderTargetUsage.DiscardContents);
             // A single white pixel can be tinted to any colour and stretched to fill rectangles
             // and lines.
             pixel = new Texture2D(GraphicsDevice, 1, 1, true, SurfaceFormat.Color);
@@ -559,7 +559,7 @@ namespace Advent
                 spriteBatch.Draw(pixel, new Microsoft.Xna.Framework.Rectangle(0, 0, 
                     graphics.GraphicsDevice.Viewport.Width, 
                     graphics.GraphicsDevice.Viewport.Height),
-                    new Color(Color.Black.R, Color.Black.G, Color.Black.B, 100));
+                    new Color(Color.Black.R, Color.Black.G, Color.Black.B, (byte)100));
                 // X is half the rect's right edge. That is the centre only while drawRect.X is 0.
                 Vector2 pos = new Vector2((drawRect.X + drawRect.Width) / 2, drawRect.Y);
                 string text = "Credits";
@@ -609,13 +609,11 @@ namespace Advent
             if (elapsedBuyMessageTime < DISPLAYMESSAGEFOR)
             {
                 Microsoft.Xna.Framework.Rectangle r = new Microsoft.Xna.Framework.Rectangle((int)(graphics.GraphicsDevice.Viewport.Width / 2 - font30.MeasureString(TRIALMESSAGE).X / 2 - 10), (int)(graphics.GraphicsDevice.Viewport.Height / 2 - font30.MeasureString(TRIALMESSAGE).Y / 2 - 5), (int)(font30.MeasureString(TRIALMESSAGE).X + 20), (int)(font30.MeasureString(TRIALMESSAGE).Y * 2 + 10));
-                spriteBatch.Draw(pixel, r, new Color(Color.White.R, Color.White.G, Color.White.B, 125));
+                spriteBatch.Draw(pixel, r, new Color(Color.White.R, Color.White.G, Color.White.B, (byte)125));
                 Vector2 pos = new Vector2(graphics.GraphicsDevice.Viewport.Width / 2 - font30.MeasureString(TRIALMESSAGE).X / 2, graphics.GraphicsDevice.Viewport.Height / 2 - font30.MeasureString(TRIALMESSAGE).Y / 2);
                 spriteBatch.DrawString(font30, TRIALMESSAGE, pos, textColors[currentColorIndex]);
                 pos.Y += font30.MeasureString(TRIALMESSAGE).Y;
-                // The Start icon line uses an X position worked out from the viewport height, not
-                // its width.
-                pos.X = graphics.GraphicsDevice.Viewport.Height / 2 - font30.MeasureString(BUYMESSAGE).X / 2 + startTex.Width / 2;
+                pos.X = graphics.GraphicsDevice.Viewport.Width / 2 - font30.MeasureString(BUYMESSAGE).X / 2 + startTex.Width / 2;
                 spriteBatch.Draw(startTex, pos, Color.White);
                 pos.X += startTex.Width;
                 spriteBatch.DrawString(font30, BUYMESSAGE, pos, textColors[currentColorIndex]);
@@ -623,7 +621,7 @@ namespace Advent
             if (elapsedCannotBuyMessageTime < DISPLAYMESSAGEFOR)
             {
                 Microsoft.Xna.Framework.Rectangle r = new Microsoft.Xna.Framework.Rectangle((int)(graphics.GraphicsDevice.Viewport.Width / 2 - font30.MeasureString(CANNOTBUYMESSAGE).X / 2 - 10), (int)(graphics.GraphicsDevice.Viewport.Height / 2 - font30.MeasureString(CANNOTBUYMESSAGE).Y / 2 - 5), (int)(font30.MeasureString(CANNOTBUYMESSAGE).X + 20), (int)(font30.MeasureString(CANNOTBUYMESSAGE).Y + 10));
-                spriteBatch.Draw(pixel, r, new Color(Color.White.R, Color.White.G, Color.White.B, 125));
+                spriteBatch.Draw(pixel, r, new Color(Color.White.R, Color.White.G, Color.White.B, (byte)125));
                 Vector2 pos = new Vector2(graphics.GraphicsDevice.Viewport.Width / 2 - font30.MeasureString(CANNOTBUYMESSAGE).X / 2, graphics.GraphicsDevice.Viewport.Height / 2 - font30.MeasureString(CANNOTBUYMESSAGE).Y / 2);
                 spriteBatch.DrawString(font30, CANNOTBUYMESSAGE, pos, textColors[currentColorIndex]);
             }
@@ -648,7 +646,7 @@ namespace Advent
             spriteBatch.Draw(pixel, new Microsoft.Xna.Framework.Rectangle(0, 0, 
                 graphics.GraphicsDevice.Viewport.Width, 
                     graphics.GraphicsDevice.Viewport.Height), 
-                    new Color(Color.Black.R, Color.Black.G, Color.Black.B, 125));
+                    new Color(Color.Black.R, Color.Black.G, Color.Black.B, (byte)125));
             spriteBatch.Draw(currentFrame, drawRect, Color.White);
             spriteBatch.End();
             // Draw the snow
