@@ -20,6 +20,9 @@ namespace Advent.Tests
     /// </summary>
     class GameRun : GameComponent
     {
+        // Finished games are kept from the finalizer, which would free their windows and GL
+        // contexts under the next game.
+        static readonly List<Game> finished = new List<Game>();
         readonly Stack<IEnumerator> steps = new Stack<IEnumerator>();
         ExceptionDispatchInfo failure;
 
@@ -52,6 +55,7 @@ namespace Advent.Tests
             }
             finally
             {
+                finished.Add(game);
                 Guide.IsTrialMode = true;
                 Gamer.SignedInGamers[PlayerIndex.One] = null;
                 Guide.MarketplaceAskedBy = null;
