@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
@@ -202,7 +202,8 @@ namespace Advent.Tests
             Set(game, "currentSongIndex", 5);
             List<Song> songs = Get<List<Song>>(game, "songs");
             int playing = songs.IndexOf(MediaPlayer.Queue.ActiveSong);
-            for (int frame = 0; frame < 3000 && played.Count < 2; frame++)
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < 30 && played.Count < 2)
             {
                 yield return null;
                 if (songs.IndexOf(MediaPlayer.Queue.ActiveSong) != playing)
