@@ -10,7 +10,7 @@ namespace Microsoft.Xna.Framework.GamerServices
     {
         public static bool IsTrialMode { get; internal set; } = true;
 
-        public static bool IsVisible { get; internal set; }
+        public static bool IsVisible { get; }
 
         /// <summary>
         /// The player who last asked for the Marketplace, or null.
