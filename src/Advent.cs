@@ -296,6 +296,8 @@ namespace Advent
             gp[1] = GamePad.GetState(PlayerIndex.Two);
             gp[2] = GamePad.GetState(PlayerIndex.Three);
             gp[3] = GamePad.GetState(PlayerIndex.Four);
+            // The zoom steps once per update, however many pads are handled.
+            bool zoomStepped = false;
             for (int gpIndex = 0; gpIndex < gp.Length; gpIndex++)
             {
                 GamePadState pad = gp[gpIndex];
@@ -368,8 +370,8 @@ namespace Advent
                     }
                     if (pad.IsButtonDown(Buttons.A) && prev.IsButtonUp(Buttons.A))
                     {
-                        //Open the next door.
-                        if (currentDoor == openDoors + 1)
+                        //Open the next door once its day has come.
+                        if (currentDoor == openDoors + 1 && currentDoor <= today.Date.Subtract(firstDay.Date).Days)
                         {
                             openDoors++;
                         }
@@ -412,7 +414,7 @@ namespace Advent
                 {
                     // The scale grows by 0.01 per update, so going from 0.1 to 1 takes about 90
                     // updates.
-                    if (currentZoomScale < 1)
+                    if (currentZoomScale < 1 && !zoomStepped)
                     {
                         currentZoomScale += .01f;
                     }
@@ -423,12 +425,13 @@ namespace Advent
                     {
                         currentPosition = Vector2.Zero;
                     }
-                    else
+                    else if (!zoomStepped)
                     {
                         Vector2 dir = Vector2.Zero - currentPosition;
                         dir.Normalize();
                         currentPosition += dir * MOVESPEED;
                     }
+                    zoomStepped = true;
                     if (pad.IsButtonDown(Buttons.B) && prev.IsButtonUp(Buttons.B))
                     {
                         currentMode = ScreenMode.ZoomOut;
@@ -436,7 +439,7 @@ namespace Advent
                 }
                 else if (currentMode == ScreenMode.ZoomOut)
                 {
-                    if (currentZoomScale != .1f)
+                    if (currentZoomScale != .1f && !zoomStepped)
                     {
                         currentZoomScale -= .01f;
                     }
@@ -446,12 +449,13 @@ namespace Advent
                     {
                         currentPosition = imagePositions[currentDoor];
                     }
-                    else
+                    else if (!zoomStepped)
                     {
                         Vector2 dir = imagePositions[currentDoor] - currentPosition;
                         dir.Normalize();
                         currentPosition += dir * MOVESPEED;
                     }
+                    zoomStepped = true;
                     // Normal mode returns only when the scale is back down and the image is within
                     // a pixel of its door.
                     if (currentZoomScale <= .1f

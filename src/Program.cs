@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input;
 
 namespace Advent
 {
+#if !(WINDOWS || XBOX)
     static class Program
     {
         /// <summary>
@@ -23,5 +24,6 @@ namespace Advent
             }
         }
     }
+#endif
     
 }

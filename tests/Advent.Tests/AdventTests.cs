@@ -63,7 +63,7 @@ namespace Advent.Tests
         }
 
         [Fact]
-        public void AOpensOnlyTheDoorAfterTheLastOpenOne()
+        public void AOpensNoDoorBeforeItsDay()
         {
             Play(December5, game => OpenDoors(game));
         }
@@ -80,7 +80,7 @@ namespace Advent.Tests
             yield return Tap(Buttons.DPadLeft);
             yield return Tap(Buttons.DPadLeft);
             yield return Tap(Buttons.A);
-            Assert.Equal(5, Get<int>(game, "openDoors"));
+            Assert.Equal(4, Get<int>(game, "openDoors"));
             Assert.Equal("Normal", Mode(game));
         }
 
