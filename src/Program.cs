@@ -17,10 +17,10 @@ namespace Advent
         {
             // The using block disposes the game after Run returns, releasing graphics and content
             // resources when the player quits.
-            using (Advent a = new Advent())
+            using (Advent game = new Advent())
             {
                 // Run blocks until the game exits.
-                a.Run();
+                game.Run();
             }
         }
     }
