@@ -80,8 +80,8 @@ namespace Advent
         AnimatedModels snowFlakes = new AnimatedModels(50);
         GamePadState[] gp;
         GamePadState[] pgp;
-        Vector3 pos = new Vector3(4.009792f, 5.923428f, 26.20025f);
-        Vector3 target = new Vector3(0f, -1f, 0);
+        Vector3 cameraPosition = new Vector3(4.009792f, 5.923428f, 26.20025f);
+        Vector3 cameraTarget = new Vector3(0f, -1f, 0);
         int openDoors = 0;
         int currentDoor = 0;
         GraphicsDeviceManager graphics;
@@ -654,7 +654,7 @@ namespace Advent
             spriteBatch.Draw(currentFrame, drawRect, Color.White);
             spriteBatch.End();
             // Draw the snow
-            snowFlakes.Draw(gameTime, Matrix.CreateLookAt(pos, target, Vector3.Up),
+            snowFlakes.Draw(gameTime, Matrix.CreateLookAt(cameraPosition, cameraTarget, Vector3.Up),
                 Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45),
                     graphics.GraphicsDevice.Viewport.AspectRatio, 1.0f, 10000));
 
