@@ -48,7 +48,6 @@ namespace Advent
         Vector2 currentPosition = Vector2.Zero;
         List<Vector2> imagePositions = new List<Vector2>();
         RenderTarget2D renderTarget;
-        Texture2D currentFrame;
         DateTime today = DateTime.Today;
         int currentSongIndex = 0;
         int currentColorIndex = 0;
@@ -639,7 +638,6 @@ namespace Advent
             base.Draw(gameTime);
             // The render target must be unbound before it can be drawn as a texture.
             graphics.GraphicsDevice.SetRenderTarget(null);
-            currentFrame = renderTarget;
             // Draw the frame into the title safe area.
             drawRect = graphics.GraphicsDevice.Viewport.TitleSafeArea;
             graphics.GraphicsDevice.Clear(Color.CornflowerBlue);
@@ -651,7 +649,7 @@ namespace Advent
                 graphics.GraphicsDevice.Viewport.Width, 
                     graphics.GraphicsDevice.Viewport.Height), 
                     new Color(Color.Black.R, Color.Black.G, Color.Black.B, (byte)125));
-            spriteBatch.Draw(currentFrame, drawRect, Color.White);
+            spriteBatch.Draw(renderTarget, drawRect, Color.White);
             spriteBatch.End();
             // Draw the snow
             snowFlakes.Draw(gameTime, Matrix.CreateLookAt(cameraPosition, cameraTarget, Vector3.Up),
